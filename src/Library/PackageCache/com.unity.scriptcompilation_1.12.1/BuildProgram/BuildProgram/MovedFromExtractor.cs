@@ -21,7 +21,7 @@ namespace ScriptCompilationBuildProgram
         {
             var movedTypesFile = new NPath($"{Backend.Current.ArtifactsPath}/mvfrm/{assembly.Path.FileName}.mvfrm");
             var inputs = assembly.References.Select(r => r.Path).Prepend(assembly.Path).ToArray();
-            var args = inputs.InQuotes(SlashMode.Forward).Prepend(movedTypesFile.InQuotes(SlashMode.Forward)).Prepend(m_ExtractorPath.InQuotes(SlashMode.Native));
+            var args = new[] { m_ExtractorPath.InQuotes(SlashMode.Native), movedTypesFile.InQuotes(SlashMode.Forward) }.Concat(inputs.InQuotes(SlashMode.Forward));
 
             Backend.Current.AddAction("MovedFromExtractorCombine", new[] { movedTypesFile }, inputs, m_NetCoreRunPath.InQuotes(SlashMode.Native), args.ToArray());
             return movedTypesFile;
