@@ -18,11 +18,11 @@ namespace ScriptCompilationBuildProgram
             using (var ctx = new BuildProgramContext(args))
             {
                 ctx.Backend.EmitDataForBeeWhy = false;
-                ((Backend)ctx.Backend).StevedoreSettings = new StevedoreSettings
+                ctx.Backend.StevedoreSettings = new StevedoreSettings
                 {
                     EnforceManifest = true,
                 };
-                ((Backend)ctx.Backend).AddExtensionToBeScannedByHashInsteadOfTimeStamp(".pdb");
+                ctx.Backend.AddExtensionToBeScannedByHashInsteadOfTimeStamp(".pdb");
 
                 var configuration = ctx.InputData.Get<ConfigurationData>();
                 var data = ctx.InputData.Get<ScriptCompilationData>();

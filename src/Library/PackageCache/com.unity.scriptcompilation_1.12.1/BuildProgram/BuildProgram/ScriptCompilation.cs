@@ -50,8 +50,7 @@ namespace ScriptCompilationBuildProgram
                 assembly.References = assembly.References.Select(r => sorted.FindIndex(b => b.DebugIndex == r)).ToArray();
 
 
-            var ret = sorted.ToArray();
-            return ret;
+            return sorted.ToArray();
         }
 
         public static (DotNetAssembly[], AssemblyData_Out[]) SetupScriptCompilation(AssemblyData[] inputAssemblies2, string dagName, ScriptCompilationData scd)
@@ -94,7 +93,7 @@ namespace ScriptCompilationBuildProgram
                     });
             }
             
-            return (dotNetAssemblies.ToArray(), assemblyData_Outs.ToArray());
+            return (dotNetAssemblies, assemblyData_Outs.ToArray());
 
             // Lets us get the response of a single assembly
             (string[] args, NPath[] downstreamResponseFiles) DownstreamRspFiles(AssemblyData assembly)
@@ -137,7 +136,6 @@ namespace ScriptCompilationBuildProgram
                     .ToArray();
                 
                 {
-                    var downstreamArgs = downstreamResponseArgs;
                     var dotNetAssembly = new DotNetAssembly(
                         referencedAssemblyPath,
                         Framework.FrameworkNone,
@@ -186,7 +184,7 @@ namespace ScriptCompilationBuildProgram
                     allOptions.Add("/RuntimeMetadataVersion:v4.0.30319");
                     allOptions.Add(string.IsNullOrEmpty(assemblyData.RuleSet) ? "" : $"-ruleset:{assemblyData.RuleSet}");
                     allOptions.Add(assemblyData.CustomCompilerOptions ?? Array.Empty<string>());
-                    allOptions.Add(downstreamArgs);
+                    allOptions.Add(downstreamResponseArgs);
                     allOptions.Add("/utf8output");
                     allOptions.Add("/preferreduilang:" + (scd.Localization ?? "en-US"));
                     allOptions.Add(package is
