@@ -53,12 +53,12 @@ namespace ScriptCompilationBuildProgram
             return sorted.ToArray();
         }
 
-        public static (DotNetAssembly[], AssemblyData_Out[]) SetupScriptCompilation(AssemblyData[] inputAssemblies2, string dagName, ScriptCompilationData scd)
+        public static (DotNetAssembly[], AssemblyData_Out[]) SetupScriptCompilation(AssemblyData[] assemblies, string dagName, ScriptCompilationData scd)
         {
             if (!s_Initialized)
                 throw new InvalidOperationException("Initialize has not been invoked yet");
 
-            var inputAssemblies = OrderByDependencies(inputAssemblies2);
+            var inputAssemblies = OrderByDependencies(assemblies);
 
             // mainRspFile and DotNetAssemblies need to be bouncers, so we can refer to them from the local functions below.
             NPath mainRspFile = "Assets/csc.rsp";
@@ -119,7 +119,7 @@ namespace ScriptCompilationBuildProgram
                 var assemblyData = inputAssemblies[index];
                 var (downstreamResponseArgs, downstreamResponseFiles) = DownstreamRspFiles(assemblyData);
 
-                var referencedAssemblyPath = (NPath) $"{Backend.Current.ArtifactsPath}/{dagName}/{assemblyData.Name}.dll";
+                var assemblyPath = (NPath) $"{Backend.Current.ArtifactsPath}/{dagName}/{assemblyData.Name}.dll";
 
                 var resolvedPrebuiltReferences = assemblyData.PrebuiltReferences
                     .Select(BeeBuildProgramCommon.Packages.Resolve)
@@ -137,12 +137,12 @@ namespace ScriptCompilationBuildProgram
                 
                 {
                     var dotNetAssembly = new DotNetAssembly(
-                        referencedAssemblyPath,
+                        assemblyPath,
                         Framework.FrameworkNone,
                         debugFormat: DebugFormat.PortablePdb,
-                        debugSymbolPath: referencedAssemblyPath.ChangeExtension("pdb"),
+                        debugSymbolPath: assemblyPath.ChangeExtension("pdb"),
                         assemblyReferences: assemblyReferences,
-                        referenceAssemblyPath: referencedAssemblyPath.ChangeExtension(".ref.dll")
+                        referenceAssemblyPath: assemblyPath.ChangeExtension(".ref.dll")
                     );
 
                     var package = BeeBuildProgramCommon.Packages.PackageInfoForPath(assemblyData.SourceFiles[0]);
@@ -194,7 +194,7 @@ namespace ScriptCompilationBuildProgram
                         ? "-warn:0"
                         : "");
 
-                    var rspFile = referencedAssemblyPath.ChangeExtension(".rsp");
+                    var rspFile = assemblyPath.ChangeExtension(".rsp");
                     var rspargs = new string[]
                     {
                         "/nostdlib",
@@ -211,9 +211,9 @@ namespace ScriptCompilationBuildProgram
                     cscInputs.Add(analyzers);
                     cscInputs.Add(rspFile);
 
-                    var actionDllPath = (NPath)(scd.DotnetRoslynPath + "/csc.dll");
+                    var cscDllPath = (NPath)(scd.DotnetRoslynPath + "/csc.dll");
 
-                    var exec = new NPath(scd.DotnetRuntimePath).Combine("dotnet" + HostPlatform.Exe).InQuotes(SlashMode.Native) + " exec " + actionDllPath.InQuotes(SlashMode.Forward);
+                    var exec = new NPath(scd.DotnetRuntimePath).Combine("dotnet" + HostPlatform.Exe).InQuotes(SlashMode.Native) + " exec " + cscDllPath.InQuotes(SlashMode.Forward);
 
                     Backend.Current.AddAction("Csc",
                         new NPath[] {dotNetAssembly.Path, dotNetAssembly.DebugSymbolPath, dotNetAssembly.ReferenceAssemblyPath},
